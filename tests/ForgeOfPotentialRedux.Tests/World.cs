@@ -21,7 +21,7 @@ public static class World
     private static readonly StringWriter Output = new StringWriter();
     private static readonly List<GameObject> Prefabs = new List<GameObject>();
 
-    public static readonly Plugin Plugin;
+    public static readonly Plugin LoadedPlugin;
     public static readonly string AwakeLog;
     public static readonly CraftingStation Forge, Workbench;
     public static readonly GameObject Sword, Helmet, Club, Mead, Bronze, Iron, Wood, Idol, Idol3;
@@ -33,8 +33,8 @@ public static class World
     static World()
     {
         Console.SetOut(Output);
-        Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
-        Unity(Plugin, "Awake");
+        LoadedPlugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        Unity(LoadedPlugin, "Awake");
         AwakeLog = TakeLog();
 
         foreach (string name in new[] { "Greydwarf", "Boar", "Neck" }) Creature(name);
@@ -85,7 +85,7 @@ public static class World
     public static void Reload()
     {
         new Harmony(Plugin.PluginGuid).UnpatchAll(Plugin.PluginGuid);
-        Unity(Plugin, "Awake");
+        Unity(LoadedPlugin, "Awake");
     }
 
     // What the plug-in and the game wrote to the log since the last call.
@@ -96,7 +96,7 @@ public static class World
         return text;
     }
 
-    public static ConfigEntry<T> Setting<T>(string section, string key) => Plugin.Config.Bind(section, key, default(T), "");
+    public static ConfigEntry<T> Setting<T>(string section, string key) => LoadedPlugin.Config.Bind(section, key, default(T), "");
 
     private static GameObject Creature(string name, string bossKey = null)
     {
