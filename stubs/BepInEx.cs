@@ -12,15 +12,11 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
     }
 
@@ -29,17 +25,11 @@ namespace BepInEx
     {
         public enum DependencyFlags
         {
-            HardDependency = 1,
             SoftDependency = 2
         }
 
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
     }
 
@@ -92,31 +82,28 @@ namespace BepInEx.Configuration
 
     public class ConfigEntry<T>
     {
+        private readonly AcceptableValueBase acceptableValues;
         private T value;
-
-        public ConfigDescription Description { get; }
 
         public T Value
         {
             get => value;
-            set => this.value = Description?.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
+            set => this.value = acceptableValues != null ? (T)acceptableValues.Clamp(value) : value;
         }
 
         internal ConfigEntry(T defaultValue, ConfigDescription description)
         {
-            Description = description;
+            acceptableValues = description?.AcceptableValues;
             Value = defaultValue;
         }
     }
 
     public class ConfigDescription
     {
-        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            Description = description;
             AcceptableValues = acceptableValues;
         }
     }
@@ -128,19 +115,19 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public T MinValue { get; }
-        public T MaxValue { get; }
+        private readonly T minValue;
+        private readonly T maxValue;
 
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            MinValue = minValue;
-            MaxValue = maxValue;
+            this.minValue = minValue;
+            this.maxValue = maxValue;
         }
 
         public override object Clamp(object value)
         {
-            if (MinValue.CompareTo(value) > 0) return MinValue;
-            if (MaxValue.CompareTo(value) < 0) return MaxValue;
+            if (minValue.CompareTo(value) > 0) return minValue;
+            if (maxValue.CompareTo(value) < 0) return maxValue;
             return value;
         }
     }
@@ -150,17 +137,17 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
+        private readonly string sourceName;
 
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            this.sourceName = sourceName;
         }
 
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
 
-        private void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+        private void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{sourceName}] {data}");
     }
 }

@@ -30,7 +30,6 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None,
             Material,
             Consumable,
             OneHandedWeapon,
@@ -174,8 +173,7 @@ public class MessageHud
 {
     public enum MessageType
     {
-        TopLeft = 1,
-        Center = 2
+        Center
     }
 }
 

@@ -155,6 +155,7 @@ public abstract class WorldTest : IDisposable
         player = NewPlayer();
         player.SetCraftingStation(World.Forge);
         Idol.GetComponent<ItemDrop>().m_itemData.m_shared.m_upgradeChance = 1f;
+        Idol.GetComponent<ItemDrop>().m_itemData.m_shared.m_breakChance = 0f;
         TakeLog();
     }
 
