@@ -51,7 +51,7 @@ namespace ForgeOfPotentialRedux
                 ItemDrop.ItemData upgradeItem = CraftUpgradeItemField?.GetValue(__instance) as ItemDrop.ItemData;
                 if (GearFilter.IsBlocked(recipe, upgradeItem))
                 {
-                    Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "The Forge of Potential only upgrades weapons, armor and tools.");
+                    Player.m_localPlayer?.Message(MessageHud.MessageType.Center, GearFilter.BlockedMessage);
                     return false;
                 }
 

@@ -123,7 +123,6 @@ namespace UnityEngine
 
         public static float value => (float)source.NextDouble();
 
-        public static float Range(float minInclusive, float maxInclusive) =>
-            minInclusive + (float)source.NextDouble() * (maxInclusive - minInclusive);
+        public static float Range(float min, float max) => min + (float)source.NextDouble() * (max - min);
     }
 }
