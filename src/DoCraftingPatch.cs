@@ -159,7 +159,7 @@ namespace ForgeOfPotentialRedux
             return false;
         }
 
-        // AddItem's bool result is what tells success from failure, so it is read where it happens.
+        // AddItem's result on the success path is the upgraded item, so the streak is written to it there.
         private static bool InsertSuccessHook(List<CodeInstruction> instructions)
         {
             int successIndex = instructions.FindIndex(instruction => instruction.opcode == OpCodes.Ldstr

@@ -12,7 +12,7 @@ using UnityEngine;
 namespace ForgeOfPotentialRedux
 {
     /// <summary>
-    /// Boss trophy tooltips show "Forge Success: +20% on Meadows gear" / "100% on Plains gear".
+    /// Trophy tooltips show "Forge Success added: 2.5%", or for a boss trophy "Forge Success: 100% on Plains gear".
     /// </summary>
     [HarmonyPatch]
     internal static class TrophyTooltipPatch
