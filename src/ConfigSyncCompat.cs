@@ -19,14 +19,13 @@ internal static class ConfigSyncCompat
     {
         // Requiring the mod and the exact version keeps clients and the server on the same
         // settings layout.
-        ConditionalConfigSync.ConfigSync configSync = new(guid)
+        configSync = new ConditionalConfigSync.ConfigSync(guid)
         {
             DisplayName = name,
             CurrentVersion = version,
             MinimumRequiredVersion = version,
             ModRequired = true
         };
-        ConfigSyncCompat.configSync = configSync;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
