@@ -221,7 +221,7 @@ public static class BossTrophy
     {
         if (ObjectDB.instance == null || ObjectDB.instance.m_recipes == null) return null;
         var shared = item.m_shared.m_name;
-        Recipe better = null;
+        Recipe fallback = null;
         foreach (var recipe in ObjectDB.instance.m_recipes)
         {
             if (recipe == null || recipe.m_item == null || recipe.m_resources == null) continue;
@@ -238,9 +238,9 @@ public static class BossTrophy
             }
             // A plain recipe wins at once, even after an idol-gated fallback was found.
             if (!needsIdol) return recipe; // plain craft recipe
-            if (hasMaterial && better == null) better = recipe; // Candidate fallback
+            if (hasMaterial && fallback == null) fallback = recipe; // Candidate fallback
         }
-        return better;
+        return fallback;
     }
 
     // Highest material-quality biome among items craftable.

@@ -14,7 +14,7 @@ namespace ForgeOfPotentialRedux
         private static readonly MethodInfo LevelAfterFailureMethod = AccessTools.Method(typeof(DoCraftingPatch), nameof(GetLevelAfterFailure));
         private static readonly MethodInfo SpawnEnemiesMethod = AccessTools.Method(typeof(FailSpawner), nameof(FailSpawner.SpawnPunishmentEnemies));
         private static readonly FieldInfo CraftUpgradeItemField = AccessTools.Field(typeof(InventoryGui), "m_craftUpgradeItem");
-        private static readonly MethodInfo BoostMethod = AccessTools.Method(typeof(UpgradeOdds), nameof(UpgradeOdds.AdjustRoll));
+        private static readonly MethodInfo AdjustRollMethod = AccessTools.Method(typeof(UpgradeOdds), nameof(UpgradeOdds.AdjustRoll));
         private static readonly MethodInfo SuccessMethod = AccessTools.Method(typeof(UpgradeOdds), nameof(UpgradeOdds.OnUpgradeSucceeded));
         private static readonly MethodInfo FailureMethod = AccessTools.Method(typeof(UpgradeOdds), nameof(UpgradeOdds.OnUpgradeFailed));
         private static readonly MethodInfo AppendNoticesMethod = AccessTools.Method(typeof(UpgradeOdds), nameof(UpgradeOdds.AppendNotices));
@@ -150,7 +150,7 @@ namespace ForgeOfPotentialRedux
                 {
                     loadInstance,
                     IlHelpers.LoadLocal(chanceLocal),
-                    new CodeInstruction(OpCodes.Call, BoostMethod),
+                    new CodeInstruction(OpCodes.Call, AdjustRollMethod),
                     IlHelpers.StoreLocal(chanceLocal)
                 });
                 return true;
@@ -245,7 +245,7 @@ namespace ForgeOfPotentialRedux
                 return instructions;
             }
 
-            int patchedLoads = 0;
+            int patchedLevelLosses = 0;
 
             // Walk forward to the failure-path AddItem call.
             for (int i = failIndex; i < instructions.Count - 2; i++)
@@ -268,11 +268,11 @@ namespace ForgeOfPotentialRedux
                     // loaded by ldloc is then the call's argument, and its return value replaces
                     // "level - 2".
                     instructions.RemoveAt(i + 2);
-                    patchedLoads++;
+                    patchedLevelLosses++;
                 }
             }
 
-            if (patchedLoads == 0)
+            if (patchedLevelLosses == 0)
             {
                 Plugin.Log.LogWarning("Could not find the level loss in DoCrafting; failed upgrades will use the vanilla level loss.");
             }

@@ -331,19 +331,19 @@ namespace ForgeOfPotentialRedux
                 return cachedRateText;
             }
 
-            string relative = "<size=" + LocalizationTweaks.TextSize + ">";
+            string sizeTag = "<size=" + LocalizationTweaks.TextSize + ">";
             if (Plugin.LevelCapEnabled.Value && item != null)
             {
                 int itemCap = LevelCap.GetCap(item);
                 if (item.m_quality >= itemCap)
                 {
-                    cachedRateText = "\n" + relative
+                    cachedRateText = "\n" + sizeTag
                         + "<color=red>" + LevelCap.BlockedMessage(itemCap) + "</color></size>";
                     return cachedRateText;
                 }
             }
 
-            cachedRateText = "\n" + relative + string.Format("<color=yellow>Success rate: {0:0.#}%</color></size>", rate);
+            cachedRateText = "\n" + sizeTag + string.Format("<color=yellow>Success rate: {0:0.#}%</color></size>", rate);
 
             if (bossTrophyName != null)
             {
@@ -864,11 +864,11 @@ namespace ForgeOfPotentialRedux
                     }
 
                     GameObject spawnedInstance = UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity);
-                    Character target = spawnedInstance.GetComponent<Character>();
-                    if (target != null)
+                    Character creature = spawnedInstance.GetComponent<Character>();
+                    if (creature != null)
                     {
                         // SetLevel expects 1 (normal), 2 (star 1), 3 (star 2)
-                        target.SetLevel(Plugin.EnemyStars.Value + 1);
+                        creature.SetLevel(Plugin.EnemyStars.Value + 1);
                     }
                 }
             }
