@@ -122,11 +122,11 @@ namespace ForgeOfPotentialRedux
     /// </summary>
     public static class UpgradeOdds
     {
-        private const float Percent = 100f;
+        internal const float Percent = 100f;
         private const float RateTextRefreshSeconds = 0.25f;
         private const float GuaranteedRoll = -0.5f;
         private const float HighestRoll = 1.5f;
-        private const int TrophiesUsedPerUpgrade = 1;
+        internal const int TrophiesUsedPerUpgrade = 1;
         private const string StreakKey = "FoP_UpgradeStreak";
 
         private static readonly FieldInfo UpgradeItemField =

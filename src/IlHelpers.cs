@@ -47,7 +47,7 @@ internal static class IlHelpers
         1 => new CodeInstruction(OpCodes.Ldloc_1),
         2 => new CodeInstruction(OpCodes.Ldloc_2),
         3 => new CodeInstruction(OpCodes.Ldloc_3),
-        _ when index <= 255 => new CodeInstruction(OpCodes.Ldloc_S, (byte)index),
+        _ when index <= byte.MaxValue => new CodeInstruction(OpCodes.Ldloc_S, (byte)index),
         _ => new CodeInstruction(OpCodes.Ldloc, (short)index),
     };
 
@@ -60,7 +60,7 @@ internal static class IlHelpers
         1 => new CodeInstruction(OpCodes.Stloc_1),
         2 => new CodeInstruction(OpCodes.Stloc_2),
         3 => new CodeInstruction(OpCodes.Stloc_3),
-        _ when index <= 255 => new CodeInstruction(OpCodes.Stloc_S, (byte)index),
+        _ when index <= byte.MaxValue => new CodeInstruction(OpCodes.Stloc_S, (byte)index),
         _ => new CodeInstruction(OpCodes.Stloc, (short)index),
     };
 }

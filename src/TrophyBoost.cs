@@ -98,11 +98,11 @@ public static class TrophyBoost
             // Removal happens before the roll is returned, so a consumed trophy is lost whatever
             // the roll gives.
             if (Plugin.TrophyConsumed.Value)
-                inventory.RemoveItem(trophy, 1);
+                inventory.RemoveItem(trophy, UpgradeOdds.TrophiesUsedPerUpgrade);
             UpgradeOdds.QueueNotice($"{name}: +{percent:0.#}% upgrade chance");
             // For example, roll 0.30 with a 10% trophy gives 0.20; the result is clamped at 0 and
             // never goes below it.
-            return Math.Max(0f, roll - percent / 100f);
+            return Math.Max(0f, roll - percent / UpgradeOdds.Percent);
         }
         catch (Exception ex) { Plugin.Log.LogWarning("Trophy boost check failed: " + ex.Message); return roll; }
     }
