@@ -228,7 +228,7 @@ namespace ForgeOfPotentialRedux
         }
     }
 
-    // INITIALIZATION for RPC subscription
+    // Registers the boss kill RPC once the game starts.
     [HarmonyPatch(typeof(Game), "Start")]
     internal static class BossRpcRegisterPatch
     {

@@ -229,8 +229,8 @@ public class Plugin : BaseUnityPlugin
         PenaltyMax = Synced(Config.Bind("Success Penalty", "Maximum penalty (%)", DefaultMaximumPenalty,
             new ConfigDescription("The most percentage points the penalty can remove, no matter how long the streak. Trophy bonuses are applied on top of the penalty.",
                 new AcceptableValueRange<float>(MinMaximumPenalty, MaxMaximumPenalty))));
-        // Left unsynced on purpose in effect: it only controls local logging, so each player keeps
-        // their own value.
+        // Left unsynced on purpose: it only controls local logging, so each player keeps their own
+        // value.
         LogForgeScan = Config.Bind("Debug", "Log forge scan", false,
             "If true, each time you enter a world the log lists the items the Forge of Potential can upgrade and which tier materials they use.");
 
